@@ -162,7 +162,7 @@ namespace Toybox.Launcher {
         static string Under(string dir, string rel) {
             // A trailing separator is needed, or a root of "...\b1" would accept "...\b10\x".
             // GetFullPath has already collapsed any "..".
-            string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string path = Path.GetFullPath(Path.Combine(dir, rel.Replace('/', Path.DirectorySeparatorChar)));
             if (!path.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("unsafe path " + rel);
             return path;
@@ -322,7 +322,7 @@ namespace Toybox.Launcher {
             report(new Progress { Phase = "Installing", Fraction = 0 });
             await Task.Run(() => {
                 var buf = new byte[1 << 20]; long done = 0;
-                string root = Path.GetFullPath(staging).TrimEnd('\\') + "\\";
+                string root = Path.GetFullPath(staging).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 foreach (var f in bm.Files) {
                     token.ThrowIfCancellationRequested();
                     string path = Path.GetFullPath(Path.Combine(staging, f.Path.Replace('/', Path.DirectorySeparatorChar)));
