@@ -253,7 +253,7 @@ namespace Toybox.Launcher {
                             // The file is written before it is recorded, so only verified chunks
                             // reach the cache.
                             got[c.Hash] = cached; return;
-                        } catch (OperationCanceledException) { throw; }
+                        } catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
                         catch (Exception ex) when (tries == 2) { throw new IOException("patch chunk " + c.Hash.Substring(0, 12) + ": " + ex.Message); }
                         catch (Exception) { lock (gate) done -= counted; }
                     }
@@ -421,7 +421,11 @@ namespace Toybox.Launcher {
                 // the old file as it was.
                 String path = Under(installed.FullDir, f.Path), tmp = path + ".repair";
                 if (Assemble(f, tmp, have, null, buf) != f.Sha256) { File.Delete(tmp); throw new InvalidDataException("repair did not verify: " + f.Path); }
-                // Same reason: File.Move cannot replace an existing file.
+                }
+                // Swapped in once all are rebuilt, as a piece may be read from another bad file.
+                foreach (var f in bad) {
+                String path = Under(installed.FullDir, f.Path), tmp = path + ".repair";
+                // File.Move cannot replace an existing file.
                 if (File.Exists(path)) File.Delete(path);
                 File.Move(tmp, path);
                 }

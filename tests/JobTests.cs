@@ -112,6 +112,7 @@ namespace Toybox.Launcher.Tests {
 
         [Fact]
         public void VerifyRepairsTheGame() {
+            File.Copy(Big, Path.Combine(Game, "copy.bin"));
             Publish(1); Run();
             var g = GameUpdater.ReadInstalled();
             using (var f = File.OpenWrite(Path.Combine(g.FullDir, "big.bin"))) { f.Position = 1 << 20; f.Write(new byte[10], 0, 10); }
@@ -119,6 +120,11 @@ namespace Toybox.Launcher.Tests {
             Assert.Contains("repaired 2 files", Run("verify").output);
             AssertSameFiles(Game, g.FullDir);
             Assert.Contains("repaired 0 files, downloaded 0 bytes", Run("verify").output);
+            // Two bad files share pieces, found first in big.bin at shifted offsets.
+            File.WriteAllBytes(Path.Combine(g.FullDir, "big.bin"), new byte[10].Concat(File.ReadAllBytes(Big)).ToArray());
+            File.Delete(Path.Combine(g.FullDir, "copy.bin"));
+            Assert.Contains("repaired 2 files", Run("verify").output);
+            AssertSameFiles(Game, g.FullDir);
             // The feed moves on and the saved manifest is lost: build 1's comes from the feed's manifests folder.
             byte[] big = File.ReadAllBytes(Big);
             Change(2); Publish(2);
