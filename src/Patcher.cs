@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
@@ -65,24 +66,24 @@ namespace Toybox.Launcher {
                 // replaced it.
                 var used = access.Token;
                 var req = new HttpRequestMessage(HttpMethod.Get, url);
-                if (used != null) req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", used);
+                if (used != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", used);
                 // The timeout restarts before each read, so it ends a stalled
                 // transfer and not a slow one.
                 using (var stall = CancellationTokenSource.CreateLinkedTokenSource(token)) {
                     stall.CancelAfter(TimeSpan.FromSeconds(30));
                     using (var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, stall.Token).ConfigureAwait(false)) {
-                        int n = (int)resp.StatusCode;
+                        int status = (int)resp.StatusCode;
                         // A refusal on the first attempt means the credential
                         // may be stale. One enroll and one retry; a second
                         // refusal is denial.
-                        if (FeedAccess.Enabled && (n == 401 || n == 403 || n == 404) && attempt == 0) {
+                        if (FeedAccess.Enabled && (status == 401 || status == 403 || status == 404) && attempt == 0) {
                             // Only attempt 0 re-enrolls. On attempt 1 a 404 is no longer a refusal
                             // and fails in EnsureSuccessStatusCode.
-                            Log.Write("patch: " + n + " for " + url + "; enrolling again");
+                            Log.Write("patch: " + status + " for " + url + "; enrolling again");
                             await Enroll(used, token).ConfigureAwait(false);
                             continue;
                         }
-                        if (n == 401 || n == 403) throw new AccessDeniedException("This PC has no access to the test build");
+                        if (status == 401 || status == 403) throw new AccessDeniedException("This PC has no access to the test build");
                         resp.EnsureSuccessStatusCode();
                         using (var net = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
                         using (var ms = new MemoryStream()) {
@@ -115,7 +116,7 @@ namespace Toybox.Launcher {
                 access.Forget();
                 // The result is not checked: the caller retries with whatever credential exists,
                 // possibly none, and the feed's answer decides.
-                if (!await access.EnrollAsync(token).ConfigureAwait(false)) return;
+                await access.EnrollAsync(token).ConfigureAwait(false);
             } finally { enrollLock.Release(); }
         }
 
@@ -243,7 +244,7 @@ namespace Toybox.Launcher {
                             // A stored piece that will not inflate is fetched
                             // again as a raw piece.
                             try { stored = Cdc.Inflate(await GetAsync(baseUrl + c.Hash, token, count).ConfigureAwait(false)); }
-                            catch (System.IO.InvalidDataException) when (c.Length > 0) { lock (gate) done -= counted; counted = 0;
+                            catch (InvalidDataException) when (c.Length > 0) { lock (gate) done -= counted; counted = 0;
                                 stored = await GetAsync(baseUrl + "raw/" + c.Hash, token, count).ConfigureAwait(false); }
                             using (var s = SHA256.Create())
                                 if (stored.Length != c.Length || Cdc.Hex(s.ComputeHash(stored)) != c.Hash)
@@ -335,19 +336,19 @@ namespace Toybox.Launcher {
             Log.Write(string.Format("patch b{0}: every file verified", bm.Build));
             // Swapped in only after every file in staging has verified. Keep follows, so the saved
             // manifest never describes a game that is not in place.
-            var done2 = GameUpdater.Switch(staging, final, dirName, m, installed);
+            var switched = GameUpdater.Switch(staging, final, dirName, m, installed);
             Keep(bm.Build);
             // Kept are the new build's manifest and that of PrevDir. PrevDir is a folder name such
             // as "b12", so adding ".json" gives its file name. When there is none, "-.json"
             // matches nothing.
             foreach (var old in Directory.GetFiles(ManifestDir, "b*.json"))
-                if (!string.Equals(Path.GetFileName(old), "b" + done2.Build + ".json", StringComparison.OrdinalIgnoreCase)
-                    && !string.Equals(Path.GetFileName(old), (done2.PrevDir ?? "-") + ".json", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Path.GetFileName(old), "b" + switched.Build + ".json", StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(Path.GetFileName(old), (switched.PrevDir ?? "-") + ".json", StringComparison.OrdinalIgnoreCase))
                     { try { File.Delete(old); } catch { } }
             // The cache is dropped only after a successful switch. A failed install keeps it for
             // the next run.
             try { Directory.Delete(ChunkCache, true); } catch { }
-            return done2;
+            return switched;
         }
 
         /// <summary>
@@ -406,7 +407,7 @@ namespace Toybox.Launcher {
             foreach (var f in bad) {
                 string path = Under(installed.FullDir, f.Path);
                 if (File.Exists(path)) {
-                    var pieces = Cdc.CutFile(path, out string leaf, token, null);
+                    var pieces = Cdc.CutFile(path, out _, token, null);
                     foreach (var p in pieces) if (!have.ContainsKey(p.Hash)) have[p.Hash] = new Local { File = path, Offset = p.Offset, Length = p.Length };
                 }
             }
@@ -417,17 +418,17 @@ namespace Toybox.Launcher {
             await Task.Run(() => {
                 var buf = new byte[1 << 20];
                 foreach (var f in bad) {
-                // The rebuild goes to a temporary file, so a repair that fails verification leaves
-                // the old file as it was.
-                String path = Under(installed.FullDir, f.Path), tmp = path + ".repair";
-                if (Assemble(f, tmp, have, null, buf) != f.Sha256) { File.Delete(tmp); throw new InvalidDataException("repair did not verify: " + f.Path); }
+                    // The rebuild goes to a temporary file, so a repair that fails verification
+                    // leaves the old file as it was.
+                    string path = Under(installed.FullDir, f.Path), tmp = path + ".repair";
+                    if (Assemble(f, tmp, have, null, buf) != f.Sha256) { File.Delete(tmp); throw new InvalidDataException("repair did not verify: " + f.Path); }
                 }
                 // Swapped in once all are rebuilt, as a piece may be read from another bad file.
                 foreach (var f in bad) {
-                String path = Under(installed.FullDir, f.Path), tmp = path + ".repair";
-                // File.Move cannot replace an existing file.
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
+                    string path = Under(installed.FullDir, f.Path), tmp = path + ".repair";
+                    // File.Move cannot replace an existing file.
+                    if (File.Exists(path)) File.Delete(path);
+                    File.Move(tmp, path);
                 }
             }, token).ConfigureAwait(false);
             try { Directory.Delete(ChunkCache, true); } catch { }
