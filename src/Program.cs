@@ -27,8 +27,8 @@ namespace Toybox.Launcher {
                 } else if (installed != null && installed.Present && installed.Build == feed.Build) {
                     Console.WriteLine("build {0} is up to date", installed.Build);
                 } else {
-                    var done = await patcher.InstallAsync(feed, Report, CancellationToken.None).ConfigureAwait(false);
-                    Console.WriteLine("installed build {0} in {1}, downloaded {2} bytes", done.Build, done.FullDir, patcher.LastDownloadBytes);
+                    var game = await patcher.InstallAsync(feed, Report, CancellationToken.None).ConfigureAwait(false);
+                    Console.WriteLine("installed build {0} in {1}, downloaded {2} bytes", game.Build, game.FullDir, patcher.LastDownloadBytes);
                 }
                 return 0;
             }

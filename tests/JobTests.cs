@@ -25,13 +25,13 @@ namespace Toybox.Launcher.Tests {
             var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
             url = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port + "/feed/"; l.Stop();
             Directory.CreateDirectory(Path.Combine(Game, "data"));
-            File.WriteAllBytes(Big, Random(4 << 20, 1));
+            File.WriteAllBytes(Big, RandomBytes(4 << 20, 1));
             File.WriteAllText(Path.Combine(Game, "data", "small.txt"), "small");
         }
 
         public void Dispose() { server?.Dispose(); Directory.Delete(root, true); }
 
-        static byte[] Random(int n, int seed) { var b = new byte[n]; new Random(seed).NextBytes(b); return b; }
+        static byte[] RandomBytes(int n, int seed) { var b = new byte[n]; new Random(seed).NextBytes(b); return b; }
 
         /// <summary>Publish the game folder as a build and (re)start the feed on it.</summary>
         void Publish(int build, params string[] pcs) {
@@ -41,8 +41,8 @@ namespace Toybox.Launcher.Tests {
 
         /// <summary>Bytes in the middle of the large file change, and a file is added.</summary>
         void Change(int seed) {
-            using (var f = File.OpenWrite(Big)) { f.Position = 2 << 20; f.Write(Random(100, seed), 0, 100); }
-            File.WriteAllBytes(Path.Combine(Game, "new" + seed + ".bin"), Random(300 << 10, seed));
+            using (var f = File.OpenWrite(Big)) { f.Position = 2 << 20; f.Write(RandomBytes(100, seed), 0, 100); }
+            File.WriteAllBytes(Path.Combine(Game, "new" + seed + ".bin"), RandomBytes(300 << 10, seed));
         }
 
         (int code, string output, long downloaded) Run(params string[] args) {

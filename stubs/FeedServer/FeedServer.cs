@@ -86,7 +86,7 @@ namespace Toybox.Launcher.Stubs {
                 while (listener.IsListening) {
                     HttpListenerContext ctx;
                     try { ctx = await listener.GetContextAsync().ConfigureAwait(false); } catch { return; }
-                    var _ = Task.Run(() => Answer(ctx));
+                    _ = Task.Run(() => Answer(ctx));
                 }
             });
         }
